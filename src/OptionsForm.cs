@@ -508,9 +508,10 @@ namespace DieHardCollection {
             wasd.Click += delegate { ApplyPreset(wasdPath); };
             original.Click += delegate { ApplyPreset(originalPath); };
             // This runs while the Keyboard page is the newest page, so the last entry of
-            // pageSettings is this page's list. Cleared chips then save as None, as noted for
-            // KeyPair.
-            clear.Click += delegate { foreach (var setting in pageSettings[pageSettings.Count - 1]) if (setting.Doc == keybinds) setting.Write(""); };
+            // pageSettings is this page's list; it is taken now, as later pages follow before a
+            // click. Cleared chips then save as None, as noted for KeyPair.
+            var keyboard = pageSettings[pageSettings.Count - 1];
+            clear.Click += delegate { foreach (var setting in keyboard) if (setting.Doc == keybinds) setting.Write(""); };
             bar.Controls.Add(wasd); bar.Controls.Add(original); bar.Controls.Add(clear);
             Current.Controls.Add(bar);
         }
