@@ -469,9 +469,10 @@ namespace DieHardCollection
             finally
             {
                 // The flag is cleared in finally so the launcher recovers after both normal exits
-                // and exceptions.
+                // and exceptions; the exit status set above stays shown until the next refresh.
                 runtimeRunning = false;
-                if (!IsDisposed) RefreshStatus();
+                string shown = status; Color shownColor = statusColor;
+                if (!IsDisposed) { RefreshStatus(); status = shown; statusColor = shownColor; }
             }
         }
 
