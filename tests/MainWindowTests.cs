@@ -38,16 +38,16 @@ namespace DieHardCollection.Tests
                     Assert.False(Button(form, "options").Enabled);
                     // The arrow keys wrap, and 1-6 pick an edition.
                     form.SelectForScreenshot(0);
-                    SendKeys(form, Keys.Up);
+                    Press(form, Keys.Up);
                     Assert.Equal(5, Form_.Field<int>(form, "selected"));
                     form.SelectForScreenshot(2);
-                    SendKeys(form, Keys.Down);
+                    Press(form, Keys.Down);
                     Assert.Equal(3, Form_.Field<int>(form, "selected"));
                 }
             }
         }
 
-        static void SendKeys(Form form, Keys key)
+        static void Press(Form form, Keys key)
         {
             Message msg = Message.Create(form.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
             typeof(CollectionForm).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
