@@ -73,9 +73,25 @@ namespace DieHardCollection.Tests
         public static bool Until(Func<bool> done)
         {
             DateTime end = DateTime.Now.AddSeconds(10);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                var pump = System.Threading.SynchronizationContext.Current as Pump;
+                if (pump != null) pump.Run();
+                System.Threading.Thread.Sleep(20);
+            }
             return done();
         }
+    }
+
+    /// <summary>Runs a window's await continuations on the test's thread while Until pumps. Mono's
+    /// WinForms context posts them to the thread of the first window made, which may be an
+    /// earlier test's.</summary>
+    sealed class Pump : System.Threading.SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        public override void Post(System.Threading.SendOrPostCallback d, object state) { posted.Enqueue(() => d(state)); }
+        public void Run() { Action next; while (posted.TryDequeue(out next)) next(); }
     }
 
     /// <summary>Disc images made for the tests: a tiny ISO 9660 volume with SYSTEM.CNF and a

@@ -47,6 +47,12 @@ namespace DieHardCollection.Tests
             }
         }
 
+        static void Play(CollectionForm form)
+        {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new Pump());
+            Button(form, "play").PerformClick();
+        }
+
         static void Press(Form form, Keys key)
         {
             Message msg = Message.Create(form.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
@@ -87,7 +93,7 @@ namespace DieHardCollection.Tests
                 using (var form = new CollectionForm(c.Root, false))
                 {
                     form.Show();
-                    Button(form, "play").PerformClick();
+                    Play(form);
                     Assert.True(Form_.Until(() => Status(form).StartsWith("RUNTIME CLOSED")), Status(form));
                     string log = File.ReadAllText(Directory.GetFiles(Path.Combine(c.Game("dht"), "logs"))[0]);
                     Assert.Contains("Arguments: --game \"" + Path.Combine(c.Game("dht"), "game.toml") + "\" --disc \"" + Path.Combine(c.Root, "discs", "dht.iso") + "\"", log);
@@ -110,7 +116,7 @@ namespace DieHardCollection.Tests
                 using (var form = new CollectionForm(c.Root, false))
                 {
                     form.Show();
-                    Button(form, "play").PerformClick();
+                    Play(form);
                     Assert.True(Form_.Until(() => Status(form).StartsWith("RUNTIME CLOSED")), Status(form));
                     string log = File.ReadAllText(Directory.GetFiles(Path.Combine(c.Game("dht"), "logs"))[0]);
                     Assert.Contains("Arguments: --disc " + Path.Combine(c.Root, "discs", "dht.iso") + " --boot-dir " + c.Game("dht") + "\n", log);
