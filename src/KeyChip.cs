@@ -14,6 +14,9 @@ namespace DieHardCollection
 
         string value = "";
         bool capturing;
+        // Set when a press binds a mouse button, so the click raised on its release is not
+        // taken as a new click.
+        bool bindingClick;
 
         [DllImport("user32.dll")]
         static extern short GetAsyncKeyState(int vKey);
@@ -52,6 +55,7 @@ namespace DieHardCollection
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
+            bindingClick = false;
             if (capturing)
             {
                 string name = e.Button == System.Windows.Forms.MouseButtons.Left ? "Mouse1"
@@ -62,14 +66,15 @@ namespace DieHardCollection
                             : null;
                 // Mouse buttons bind only without Modifiers. With Modifiers, a click falls through
                 // and capture keeps waiting for a key.
-                if (name != null && !Modifiers) { Value = name; EndCapture(); return; }
+                if (name != null && !Modifiers) { Value = name; EndCapture(); bindingClick = true; return; }
             }
             base.OnMouseDown(e);
         }
 
         protected override void OnMouseClick(MouseEventArgs e)
         {
-            if (!capturing && e.Button == System.Windows.Forms.MouseButtons.Left)
+            if (bindingClick) bindingClick = false;
+            else if (!capturing && e.Button == System.Windows.Forms.MouseButtons.Left)
             {
                 // The × area clears only a bound slot. On an unbound slot, a click there starts
                 // capture like anywhere else.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -162,6 +163,24 @@ namespace DieHardCollection.Tests
                     Find<FlatButton>(row, b => b.Text == "↺").PerformClick();
                     Assert.Equal("", form.GetValue(".sensitivity_x"));
                 }
+            }
+        }
+
+        [Fact]
+        public void AMouseButtonBindsOnItsPressAndItsReleaseIsNoClick()
+        {
+            using (var c = new TempCollection())
+            using (var form = Open(c))
+            {
+                form.SelectPage(3);
+                KeyChip chip = Find<KeyChip>(form, k => !k.Modifiers);
+                // Pressed and released over the × area, as WinForms raises it.
+                var left = new MouseEventArgs(MouseButtons.Left, 1, chip.Width - 5, 5, 0);
+                chip.BeginCapture();
+                foreach (string handler in new[] { "OnMouseDown", "OnMouseClick" })
+                    typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(chip, new object[] { left });
+                Assert.Equal("Mouse1", chip.Value);
+                Assert.False(Form_.Field<bool>(chip, "capturing"));
             }
         }
 
