@@ -258,10 +258,9 @@ namespace DieHardCollection
                 HashSet<string> referenced = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string sheet in Directory.GetFiles(dir, "*.cue"))
                 {
-                    // Only quoted FILE names are collected here, so a track named without quotes
-                    // is not hidden from the scan.
-                    foreach (Match m in Regex.Matches(File.ReadAllText(sheet), @"FILE\s+""([^""]+)""", RegexOptions.IgnoreCase))
-                        referenced.Add(Path.GetFullPath(Path.Combine(dir, m.Groups[1].Value)));
+                    // FILE names are collected quoted or bare, as a cue sheet may give either.
+                    foreach (Match m in Regex.Matches(File.ReadAllText(sheet), @"FILE\s+(?:""([^""]+)""|(\S+))", RegexOptions.IgnoreCase))
+                        referenced.Add(Path.GetFullPath(Path.Combine(dir, m.Groups[1].Value + m.Groups[2].Value)));
                 }
 
                 foreach (string file in Directory.GetFiles(dir))

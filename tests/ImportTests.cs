@@ -35,9 +35,11 @@ namespace DieHardCollection.Tests
         {
             using (var c = new TempCollection())
             {
-                string cue = CueBin(c, "discs", "Die Hard", "SLUS_001.19", "dht");
+                // A cue sheet may name its track without quotes.
+                string cue = CueBin(c, "discs", "DieHard", "SLUS_001.19", "dht");
+                File.WriteAllText(cue, File.ReadAllText(cue).Replace("\"", ""));
                 var log = Run(c);
-                Assert.Equal(new[] { "1 image found.", "Die Hard.cue: registered for Die Hard Trilogy (USA) (SLUS-00119). Matches the reference dump; CD audio tracks are missing." }, log);
+                Assert.Equal(new[] { "1 image found.", "DieHard.cue: registered for Die Hard Trilogy (USA) (SLUS-00119). Matches the reference dump; CD audio tracks are missing." }, log);
                 Assert.Equal(cue, DiscImporter.SourceFor(c.Game("dht")));
                 Assert.True(File.Exists(Path.Combine(c.Game("dht"), "disc", "SLUS_001.19")));
                 var reg = DiscRegistration.Load(c.Game("dht"));
