@@ -388,10 +388,10 @@ namespace DieHardCollection
             string output;
             using (Process p = Process.Start(psi))
             {
-                // Stderr is drained after stdout and ignored. Reading both before WaitForExit
-                // avoids a hang when the tool fills a pipe buffer.
+                // Stderr is drained alongside stdout and ignored. Reading both at once before
+                // WaitForExit avoids a hang when the tool fills a pipe buffer.
+                p.StandardError.ReadToEndAsync();
                 output = p.StandardOutput.ReadToEnd();
-                p.StandardError.ReadToEnd();
                 p.WaitForExit();
             }
             // The raw output is kept alongside the parsed fields.

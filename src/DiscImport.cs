@@ -76,12 +76,12 @@ namespace DieHardCollection
                         psi.RedirectStandardError = true;
                         using (Process p = Process.Start(psi))
                         {
-                            // Both streams are drained before waiting, so a full output pipe
+                            // Both streams are drained at once before waiting, so a full pipe
                             // cannot stall the child process.
+                            var err = p.StandardError.ReadToEndAsync();
                             p.StandardOutput.ReadToEnd();
-                            string err = p.StandardError.ReadToEnd();
                             p.WaitForExit();
-                            if (p.ExitCode != 0) throw new InvalidDataException("7zr exit " + p.ExitCode + ": " + err.Trim());
+                            if (p.ExitCode != 0) throw new InvalidDataException("7zr exit " + p.ExitCode + ": " + err.Result.Trim());
                         }
                     }
                     // The staging folder only takes the final name after a full unpack, so a
