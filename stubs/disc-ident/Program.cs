@@ -150,10 +150,10 @@ static class DiscIdent
         var psi = new ProcessStartInfo(exe, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         using (Process p = Process.Start(psi))
         {
+            var err = p.StandardError.ReadToEndAsync();
             p.StandardOutput.ReadToEnd();
-            string err = p.StandardError.ReadToEnd();
             p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidDataException(exe + " failed: " + err.Trim());
+            if (p.ExitCode != 0) throw new InvalidDataException(exe + " failed: " + err.Result.Trim());
         }
     }
 
