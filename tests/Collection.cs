@@ -18,13 +18,7 @@ namespace DieHardCollection.Tests
 
         public string Game(string id) { return Path.Combine(Root, "games", id); }
 
-        public string Write(string relative, string text)
-        {
-            string path = Path.Combine(Root, relative);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            return path;
-        }
+        public string Write(string relative, string text) { return Write(relative, Encoding.UTF8.GetBytes(text)); }
 
         public string Write(string relative, byte[] data)
         {
