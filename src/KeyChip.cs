@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using SDL = System.Windows.Forms.Keys;
 
 namespace DieHardCollection
 {
@@ -96,27 +95,27 @@ namespace DieHardCollection
         /// <summary>
         /// While capturing, arrows, Tab and Enter must reach OnKeyDown instead of moving focus.
         /// </summary>
-        protected override bool IsInputKey(SDL keyData) { return capturing || base.IsInputKey(keyData); }
+        protected override bool IsInputKey(Keys keyData) { return capturing || base.IsInputKey(keyData); }
         /// <summary>
         /// Returning false keeps the form from treating Enter or Esc as its accept or cancel key
         /// mid-capture.
         /// </summary>
-        protected override bool ProcessDialogKey(SDL keyData) { if (capturing) return false; return base.ProcessDialogKey(keyData); }
+        protected override bool ProcessDialogKey(Keys keyData) { if (capturing) return false; return base.ProcessDialogKey(keyData); }
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
             if (!capturing)
             {
-                if (e.KeyCode == SDL.Return || e.KeyCode == SDL.Space) { BeginCapture(); e.Handled = true; }
+                if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Space) { BeginCapture(); e.Handled = true; }
                 base.OnKeyDown(e); return;
             }
             // SuppressKeyPress stops the captured key from also producing a character.
             e.Handled = true; e.SuppressKeyPress = true;
-            if (e.KeyCode == SDL.Escape) { EndCapture(); return; }   // Esc cancels — it can't be bound
-            SDL k = e.KeyCode;
+            if (e.KeyCode == Keys.Escape) { EndCapture(); return; }   // Esc cancels — it can't be bound
+            Keys k = e.KeyCode;
             // Keys.Menu is the Alt key. Without Modifiers, these keys bind by themselves as "Left
             // Shift", "Right Alt" and so on.
-            bool pureModifier = k == SDL.ShiftKey || k == SDL.ControlKey || k == SDL.Menu || k == SDL.LWin || k == SDL.RWin;
+            bool pureModifier = k == Keys.ShiftKey || k == Keys.ControlKey || k == Keys.Menu || k == Keys.LWin || k == Keys.RWin;
             if (Modifiers && pureModifier) return;                    // hold one, press the main key
             string name = SdlName(k);
             // An unbindable key is ignored and capture stays open.
@@ -126,69 +125,69 @@ namespace DieHardCollection
                 string mods = "";
                 // Prefixes always come in Ctrl, Alt, Shift order, e.g. Ctrl and Shift held with F5
                 // give "Ctrl+Shift+F5".
-                if (Down(0x11)) mods += "Ctrl+";
-                if (Down(0x12)) mods += "Alt+";
-                if (Down(0x10)) mods += "Shift+";
+                if (Down((int)Keys.ControlKey)) mods += "Ctrl+";
+                if (Down((int)Keys.Menu)) mods += "Alt+";
+                if (Down((int)Keys.ShiftKey)) mods += "Shift+";
                 name = mods + name;
             }
             Value = name; EndCapture();
         }
 
         /// <summary>.NET key to SDL 2 scancode name, or null for keys that can't be bound.</summary>
-        public static string SdlName(SDL k)
+        public static string SdlName(Keys k)
         {
             // The letter, digit, F and numpad ranges are contiguous in Keys, so an offset gives
             // the name: Keys.C gives "C", Keys.F5 gives "F5" and Keys.NumPad3 gives "Keypad 3".
-            if (k >= SDL.A && k <= SDL.Z) return ((char)('A' + (k - SDL.A))).ToString();
-            if (k >= SDL.D0 && k <= SDL.D9) return ((char)('0' + (k - SDL.D0))).ToString();
-            if (k >= SDL.F1 && k <= SDL.F12) return "F" + ((int)(k - SDL.F1) + 1);
-            if (k >= SDL.NumPad0 && k <= SDL.NumPad9) return "Keypad " + (int)(k - SDL.NumPad0);
+            if (k >= Keys.A && k <= Keys.Z) return ((char)('A' + (k - Keys.A))).ToString();
+            if (k >= Keys.D0 && k <= Keys.D9) return ((char)('0' + (k - Keys.D0))).ToString();
+            if (k >= Keys.F1 && k <= Keys.F12) return "F" + (k - Keys.F1 + 1);
+            if (k >= Keys.NumPad0 && k <= Keys.NumPad9) return "Keypad " + (k - Keys.NumPad0);
             switch (k)
             {
-                case SDL.Up: return "Up";
-                case SDL.Down: return "Down";
-                case SDL.Left: return "Left";
-                case SDL.Right: return "Right";
-                case SDL.Return: return "Return";
-                case SDL.Tab: return "Tab";
-                case SDL.Space: return "Space";
-                case SDL.Back: return "Backspace";
-                case SDL.Escape: return "Escape";
-                case SDL.Delete: return "Delete";
-                case SDL.Insert: return "Insert";
-                case SDL.Home: return "Home";
-                case SDL.End: return "End";
-                case SDL.PageUp: return "PageUp";
-                case SDL.PageDown: return "PageDown";
-                case SDL.CapsLock: return "CapsLock";
+                case Keys.Up: return "Up";
+                case Keys.Down: return "Down";
+                case Keys.Left: return "Left";
+                case Keys.Right: return "Right";
+                case Keys.Return: return "Return";
+                case Keys.Tab: return "Tab";
+                case Keys.Space: return "Space";
+                case Keys.Back: return "Backspace";
+                case Keys.Escape: return "Escape";
+                case Keys.Delete: return "Delete";
+                case Keys.Insert: return "Insert";
+                case Keys.Home: return "Home";
+                case Keys.End: return "End";
+                case Keys.PageUp: return "PageUp";
+                case Keys.PageDown: return "PageDown";
+                case Keys.CapsLock: return "CapsLock";
                 // The key event does not say which side was pressed, so the right key's live state
                 // is queried and left is assumed otherwise.
-                case SDL.ShiftKey: return Down(0xA1) ? "Right Shift" : "Left Shift";   // VK_RSHIFT / VK_LSHIFT
-                case SDL.ControlKey: return Down(0xA3) ? "Right Ctrl" : "Left Ctrl";
-                case SDL.Menu: return Down(0xA5) ? "Right Alt" : "Left Alt";
-                case SDL.LWin: return "Left GUI";
-                case SDL.RWin: return "Right GUI";
-                case SDL.Apps: return "Application";
-                case SDL.Add: return "Keypad +";
-                case SDL.Subtract: return "Keypad -";
-                case SDL.Multiply: return "Keypad *";
-                case SDL.Divide: return "Keypad /";
-                case SDL.Decimal: return "Keypad .";
-                case SDL.PrintScreen: return "PrintScreen";
-                case SDL.Scroll: return "ScrollLock";
-                case SDL.NumLock: return "Numlock";
-                case SDL.Pause: return "Pause";
-                case SDL.Oemcomma: return ",";
-                case SDL.OemPeriod: return ".";
-                case SDL.OemQuestion: return "/";
-                case SDL.OemSemicolon: return ";";
-                case SDL.OemQuotes: return "'";
-                case SDL.OemOpenBrackets: return "[";
-                case SDL.OemCloseBrackets: return "]";
-                case SDL.OemMinus: return "-";
-                case SDL.Oemplus: return "=";
-                case SDL.Oemtilde: return "`";
-                case SDL.OemPipe: return "\\";
+                case Keys.ShiftKey: return Down((int)Keys.RShiftKey) ? "Right Shift" : "Left Shift";
+                case Keys.ControlKey: return Down((int)Keys.RControlKey) ? "Right Ctrl" : "Left Ctrl";
+                case Keys.Menu: return Down((int)Keys.RMenu) ? "Right Alt" : "Left Alt";
+                case Keys.LWin: return "Left GUI";
+                case Keys.RWin: return "Right GUI";
+                case Keys.Apps: return "Application";
+                case Keys.Add: return "Keypad +";
+                case Keys.Subtract: return "Keypad -";
+                case Keys.Multiply: return "Keypad *";
+                case Keys.Divide: return "Keypad /";
+                case Keys.Decimal: return "Keypad .";
+                case Keys.PrintScreen: return "PrintScreen";
+                case Keys.Scroll: return "ScrollLock";
+                case Keys.NumLock: return "Numlock";
+                case Keys.Pause: return "Pause";
+                case Keys.Oemcomma: return ",";
+                case Keys.OemPeriod: return ".";
+                case Keys.OemQuestion: return "/";
+                case Keys.OemSemicolon: return ";";
+                case Keys.OemQuotes: return "'";
+                case Keys.OemOpenBrackets: return "[";
+                case Keys.OemCloseBrackets: return "]";
+                case Keys.OemMinus: return "-";
+                case Keys.Oemplus: return "=";
+                case Keys.Oemtilde: return "`";
+                case Keys.OemPipe: return "\\";
             }
             return null;    // media keys, browser keys, IME keys…
         }

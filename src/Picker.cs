@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using SDL = System.Windows.Forms.Keys;
 
 namespace DieHardCollection
 {
@@ -45,7 +44,7 @@ namespace DieHardCollection
         }
 
         protected override void OnMouseClick(MouseEventArgs e) { if (e.Button == System.Windows.Forms.MouseButtons.Left) Open(); base.OnMouseClick(e); }
-        protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == SDL.Return || e.KeyCode == SDL.Space) { Open(); e.Handled = true; } base.OnKeyDown(e); }
+        protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Space) { Open(); e.Handled = true; } base.OnKeyDown(e); }
 
         void Open()
         {
@@ -109,7 +108,7 @@ namespace DieHardCollection
                 Deactivate += delegate { Close(); };
                 Paint += delegate (object s, PaintEventArgs e) { Theme.DrawRound(e.Graphics, new System.Drawing.Rectangle(0, 0, Width - 1, Height - 1), 0, Theme.Accent, 1f); };
             }
-            protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == SDL.Escape) Close(); base.OnKeyDown(e); }
+            protected override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); base.OnKeyDown(e); }
         }
     }
 }
