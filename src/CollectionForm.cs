@@ -533,12 +533,12 @@ namespace DieHardCollection
             // Rail
             using (SolidBrush rail = new SolidBrush(Theme.Panel)) g.FillRectangle(rail, 0, 0, Rail, ClientSize.Height);
             using (Pen rp = new Pen(Theme.Line)) g.DrawLine(rp, Rail, 0, Rail, ClientSize.Height);
-            Theme.Text_(g, "PSX TRILOGY RECOMP", Theme.Font(14f, FontStyle.Bold), Theme.Text, new Rectangle(24, 24, 300, 30), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, "PSX TRILOGY RECOMP", Theme.Font(14f, FontStyle.Bold), Theme.Text, new Rectangle(24, 24, 300, 30), TextFormatFlags.VerticalCenter);
             Theme.Wrap(g, "A PSX Recomp Trilogy of Three Trilogy Games", Theme.Font(9f, FontStyle.Regular), Theme.Muted, new Rectangle(Rail - 315, 57, 292, 35));
-            Theme.Text_(g, "LIBRARY", Theme.Font(8f, FontStyle.Bold), Theme.Faint, new Rectangle(Rail - 315, 100, 200, 18), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, "LIBRARY", Theme.Font(8f, FontStyle.Bold), Theme.Faint, new Rectangle(Rail - 315, 100, 200, 18), TextFormatFlags.VerticalCenter);
             for (int i = 0; i < games.Length; i++) DrawRow(g, i);
-            Theme.Text_(g, "3 GAMES · 6 EDITIONS · PSXRECOMP", Theme.Font(7.5f, FontStyle.Bold), Theme.Faint, new Rectangle(Rail - 315, ClientSize.Height - 64, 300, 18), TextFormatFlags.VerticalCenter);
-            Theme.Text_(g, "UNOFFICIAL FAN PROJECT  ·  OWN YOUR DISCS", Theme.Font(7.5f, FontStyle.Regular), Theme.Faint, new Rectangle(Rail - 315, ClientSize.Height - 44, 300, 18), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, "3 GAMES · 6 EDITIONS · PSXRECOMP", Theme.Font(7.5f, FontStyle.Bold), Theme.Faint, new Rectangle(Rail - 315, ClientSize.Height - 64, 300, 18), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, "UNOFFICIAL FAN PROJECT  ·  OWN YOUR DISCS", Theme.Font(7.5f, FontStyle.Regular), Theme.Faint, new Rectangle(Rail - 315, ClientSize.Height - 44, 300, 18), TextFormatFlags.VerticalCenter);
 
             // Cover + info
             Rectangle cr = CoverRect;
@@ -556,19 +556,19 @@ namespace DieHardCollection
             else
             {
                 Theme.FillRound(g, cr, 6, Theme.Panel2);
-                Theme.Text_(g, "NO COVER ART", Theme.Font(9f, FontStyle.Bold), Theme.Faint, cr, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                Theme.DrawText(g, "NO COVER ART", Theme.Font(9f, FontStyle.Bold), Theme.Faint, cr, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
 
             int tx = cr.Right + 32;
             int col = ClientSize.Width - tx - 24;
             int y = cr.Y - 6;
-            Theme.Text_(g, game.Region, Theme.Font(9f, FontStyle.Bold), available[selected] ? game.Accent : Theme.Faint, new Rectangle(tx, y, col, 22), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, game.Region, Theme.Font(9f, FontStyle.Bold), available[selected] ? game.Accent : Theme.Faint, new Rectangle(tx, y, col, 22), TextFormatFlags.VerticalCenter);
             y += 30;
-            Theme.Text_(g, game.Title, Theme.Font(46f, FontStyle.Bold), Theme.Text, new Rectangle(tx - 3, y, col, 70), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, game.Title, Theme.Font(46f, FontStyle.Bold), Theme.Text, new Rectangle(tx - 3, y, col, 70), TextFormatFlags.VerticalCenter);
             y += 68;
-            Theme.Text_(g, game.Subtitle, Theme.Font(30f, FontStyle.Bold), Theme.Text, new Rectangle(tx - 2, y, col, 46), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, game.Subtitle, Theme.Font(30f, FontStyle.Bold), Theme.Text, new Rectangle(tx - 2, y, col, 46), TextFormatFlags.VerticalCenter);
             y += 58;
-            Theme.Text_(g, game.Tagline, Theme.Font(12.5f, FontStyle.Regular), Color.FromArgb(214, 218, 226), new Rectangle(tx, y, col, 26), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, game.Tagline, Theme.Font(12.5f, FontStyle.Regular), Color.FromArgb(214, 218, 226), new Rectangle(tx, y, col, 26), TextFormatFlags.VerticalCenter);
             y += 42;
 
             int chipX = tx;
@@ -578,7 +578,7 @@ namespace DieHardCollection
             Chip(g, "SERIAL", game.Serial, chipX, y);
             y += 52;
 
-            Theme.Text_(g, "MODES", Theme.Font(7.5f, FontStyle.Bold), Theme.Faint, new Rectangle(tx, y, col, 16), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, "MODES", Theme.Font(7.5f, FontStyle.Bold), Theme.Faint, new Rectangle(tx, y, col, 16), TextFormatFlags.VerticalCenter);
             y += 18;
             Theme.Wrap(g, game.Modes, Theme.Font(9.5f, FontStyle.Regular), Theme.Muted, new Rectangle(tx, y, col, 40));
             y += 46;
@@ -587,7 +587,7 @@ namespace DieHardCollection
             Rectangle chip = new Rectangle(tx, y, Math.Min(col, statusSize.Width + 34), 26);
             Theme.FillRound(g, chip, 13, Theme.Alpha(statusColor, 28));
             using (SolidBrush dot = new SolidBrush(statusColor)) g.FillEllipse(dot, chip.X + 11, chip.Y + 9, 8, 8);
-            Theme.Text_(g, status, Theme.Font(8.5f, FontStyle.Bold), statusColor, new Rectangle(chip.X + 26, chip.Y, chip.Width - 30, chip.Height), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, status, Theme.Font(8.5f, FontStyle.Bold), statusColor, new Rectangle(chip.X + 26, chip.Y, chip.Width - 30, chip.Height), TextFormatFlags.VerticalCenter);
 
             // The blurb gets at most 90 px between the buttons and the feedback panel and is
             // dropped entirely when under 36 px is left.
@@ -599,13 +599,13 @@ namespace DieHardCollection
             Rectangle fr = FeedbackRect;
             Theme.FillRound(g, fr, 8, Theme.Panel2);
             Theme.DrawRound(g, fr, 8, Theme.Line, 1f);
-            Theme.Text_(g, "THREE TRILOGIES. YOUR FEEDBACK.", Theme.Font(10f, FontStyle.Bold), Theme.Text, new Rectangle(fr.X + 18, fr.Y + 12, fr.Width - feedback.Width - 54, 24), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, "THREE TRILOGIES. YOUR FEEDBACK.", Theme.Font(10f, FontStyle.Bold), Theme.Text, new Rectangle(fr.X + 18, fr.Y + 12, fr.Width - feedback.Width - 54, 24), TextFormatFlags.VerticalCenter);
             Theme.Wrap(g, feedback.Enabled
                 ? "Tell us what works, what breaks, and how the controls feel. Opens GitHub in your browser."
                 : "Tell us what works, what breaks, and how the controls feel. GitHub feedback is coming soon.",
                 Theme.Font(9f, FontStyle.Regular), Theme.Muted, new Rectangle(fr.X + 18, fr.Y + 38, fr.Width - feedback.Width - 54, 32));
 
-            Theme.Text_(g, "↑ ↓  or  1–6   SELECT       ENTER   PLAY       O   OPTIONS       F5   REFRESH",
+            Theme.DrawText(g, "↑ ↓  or  1–6   SELECT       ENTER   PLAY       O   OPTIONS       F5   REFRESH",
                 Theme.Font(8f, FontStyle.Regular), Theme.Faint, new Rectangle(Rail + 32, ClientSize.Height - 26, 700, 20), TextFormatFlags.VerticalCenter);
         }
 
@@ -621,8 +621,8 @@ namespace DieHardCollection
             Rectangle r = new Rectangle(x, y, w, 42);
             Theme.FillRound(g, r, 6, Theme.Alpha(Color.White, 14));
             Theme.DrawRound(g, r, 6, Theme.Alpha(Color.White, 24), 1f);
-            Theme.Text_(g, label, lf, Theme.Faint, new Rectangle(x + 12, y + 6, w - 16, 14), TextFormatFlags.VerticalCenter);
-            Theme.Text_(g, value, vf, Theme.Text, new Rectangle(x + 12, y + 20, w - 16, 18), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, label, lf, Theme.Faint, new Rectangle(x + 12, y + 6, w - 16, 14), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, value, vf, Theme.Text, new Rectangle(x + 12, y + 20, w - 16, 18), TextFormatFlags.VerticalCenter);
             return x + w + 10;
         }
 
@@ -653,10 +653,10 @@ namespace DieHardCollection
             {
                 using (SolidBrush dim = new SolidBrush(Theme.Alpha(Theme.Panel, 90))) g.FillRectangle(dim, thumb);
             }
-            Theme.Text_(g, game.Region, Theme.Font(7.5f, FontStyle.Bold), available[i] && active ? game.Accent : Theme.Faint, new Rectangle(r.X + 88, r.Y + 12, r.Width - 100, 16), TextFormatFlags.VerticalCenter);
-            Theme.Text_(g, game.Title + " " + game.Subtitle, Theme.Font(10.5f, FontStyle.Bold),
+            Theme.DrawText(g, game.Region, Theme.Font(7.5f, FontStyle.Bold), available[i] && active ? game.Accent : Theme.Faint, new Rectangle(r.X + 88, r.Y + 12, r.Width - 100, 16), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, game.Title + " " + game.Subtitle, Theme.Font(10.5f, FontStyle.Bold),
                 available[i] ? (active ? Theme.Text : Theme.Muted) : Theme.Faint, new Rectangle(r.X + 88, r.Y + 30, r.Width - 100, 22), TextFormatFlags.VerticalCenter);
-            Theme.Text_(g, available[i] ? "DISC AVAILABLE" : "DISC MISSING", Theme.Font(7.5f, FontStyle.Bold), available[i] ? Theme.Muted : Theme.Faint, new Rectangle(r.X + 88, r.Y + 56, r.Width - 100, 16), TextFormatFlags.VerticalCenter);
+            Theme.DrawText(g, available[i] ? "DISC AVAILABLE" : "DISC MISSING", Theme.Font(7.5f, FontStyle.Bold), available[i] ? Theme.Muted : Theme.Faint, new Rectangle(r.X + 88, r.Y + 56, r.Width - 100, 16), TextFormatFlags.VerticalCenter);
         }
 
         private static void DrawCover(Graphics g, Image cover, Rectangle rect, bool missing)

@@ -203,11 +203,11 @@ namespace DieHardCollection
             Theme.DrawRound(g, r, 6, capturing ? Theme.Accent : Theme.Line, 1f);
             string text = capturing ? "PRESS A KEY…" : none ? Placeholder : value.ToUpperInvariant();
             // When bound, 36 px are left free on the right so the label does not run under the ×.
-            Theme.Text_(g, text, Font, capturing ? System.Drawing.Color.White : (none ? Theme.Faint : Theme.Text),
+            Theme.DrawText(g, text, Font, capturing ? System.Drawing.Color.White : (none ? Theme.Faint : Theme.Text),
                 new System.Drawing.Rectangle(10, 0, Width - (none || capturing ? 20 : 36), Height),
                 System.Windows.Forms.TextFormatFlags.VerticalCenter);
             if (!none && !capturing)
-                Theme.Text_(g, "×", Theme.Font(11f), hover ? Theme.Text : Theme.Faint, ClearRect,
+                Theme.DrawText(g, "×", Theme.Font(11f), hover ? Theme.Text : Theme.Faint, ClearRect,
                     System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
             FocusRing(g, r, 6);
         }

@@ -60,9 +60,9 @@ namespace DieHardCollection
             var r = new System.Drawing.Rectangle(0, 0, Width - 1, Height - 1);
             Theme.FillRound(g, r, 6, hover ? Theme.Panel3 : Theme.Panel2);
             Theme.DrawRound(g, r, 6, Theme.Line, 1f);
-            Theme.Text_(g, Label, Font, value == "" ? Theme.Faint : Theme.Text,
+            Theme.DrawText(g, Label, Font, value == "" ? Theme.Faint : Theme.Text,
                 new System.Drawing.Rectangle(10, 0, Width - 34, Height), System.Windows.Forms.TextFormatFlags.VerticalCenter);
-            Theme.Text_(g, "▾", Theme.Font(10f), Theme.Muted, new System.Drawing.Rectangle(Width - 26, 0, 22, Height),
+            Theme.DrawText(g, "▾", Theme.Font(10f), Theme.Muted, new System.Drawing.Rectangle(Width - 26, 0, 22, Height),
                 System.Windows.Forms.TextFormatFlags.HorizontalCenter | System.Windows.Forms.TextFormatFlags.VerticalCenter);
             FocusRing(g, r, 6);
         }
