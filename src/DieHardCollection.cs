@@ -169,7 +169,7 @@ namespace DieHardCollection
         {
             byte[] head = new byte[40];
             if (f.Read(head, 0, 40) != 40 ||
-                head[0] != 0 || head[1] != (byte)'P' || head[2] != (byte)'B' || head[3] != (byte)'P')
+                head[0] != 0 || head[1] != 'P' || head[2] != 'B' || head[3] != 'P')
                 throw new InvalidDataException("Not a PBP package");
 
             uint[] off = new uint[8];
@@ -178,7 +178,7 @@ namespace DieHardCollection
             // inside the file.
             for (int i = 1; i < 8; i++)
                 if (off[i] < off[i - 1]) throw new InvalidDataException("Invalid PBP section offsets");
-            if ((long)off[7] >= f.Length)
+            if (off[7] >= f.Length)
                 throw new InvalidDataException("Invalid PBP section offsets");
 
             // Only the first 1 MiB of the section is read. It holds the serial, the TOC and the
@@ -301,14 +301,14 @@ namespace DieHardCollection
                     // Track entries start at TOC offset 0x800 and are 10 bytes each; the first
                     // three (A0, A1, A2) are skipped, so track 1 is at 0x800 + 30.
                     int entry = 0x800 + (t - 1 + 3) * 10;
-                    byte[] tnoBin = new byte[10];
-                    Array.Copy(h.Iso, entry, tnoBin, 0, 10);
+                    byte[] tocEntry = new byte[10];
+                    Array.Copy(h.Iso, entry, tocEntry, 0, 10);
                     // Both timecodes are absolute; subtracting the 150-frame lead-in makes them
                     // sector offsets into the BIN, so 00:02:00 becomes sector 0.
-                    int start = Frames(tnoBin[7], tnoBin[8], tnoBin[9]) - 150;
-                    int index = Frames(tnoBin[3], tnoBin[4], tnoBin[5]) - 150;
-                    string mode = tnoBin[0] == 1 ? "AUDIO" : "MODE2/2352";
-                    if (Bcd(tnoBin[2]) != t || start < 0 || start >= h.Sectors)
+                    int start = Frames(tocEntry[7], tocEntry[8], tocEntry[9]) - 150;
+                    int index = Frames(tocEntry[3], tocEntry[4], tocEntry[5]) - 150;
+                    string mode = tocEntry[0] == 1 ? "AUDIO" : "MODE2/2352";
+                    if (Bcd(tocEntry[2]) != t || start < 0 || start >= h.Sectors)
                         throw new InvalidDataException("Invalid track " + t);
                     cue.AppendFormat("  TRACK {0:00} {1}\n", t, mode);
                     // A pregap is written only when it comes before the track's start; track 1
