@@ -305,7 +305,7 @@ namespace DieHardCollection
                 string ext = Path.GetExtension(image).ToLowerInvariant();
                 try
                 {
-                    DiscIdentity packed = null;
+                    DiscIdentity probe = null;
                     string serial;
                     if (ext == ".pbp")
                     {
@@ -316,11 +316,11 @@ namespace DieHardCollection
                     else
                     {
                         progress(0, "Identifying " + name);
-                        packed = DiscIdentity.Query(image, null, null, false);
-                        serial = packed.Serial;
+                        probe = DiscIdentity.Query(image, null, null, false);
+                        serial = probe.Serial;
                         // Serial is read before Opened is checked; it is only used after the check
                         // passes.
-                        if (!packed.Opened) { log(name + ": not a readable disc image (" + packed.Detail + ")."); continue; }
+                        if (!probe.Opened) { log(name + ": not a readable disc image (" + probe.Detail + ")."); continue; }
                     }
 
                     string id = DiscCatalog.GameForSerial(serial);
