@@ -180,8 +180,7 @@ namespace DieHardCollection
             // discs folder.
             Shown += delegate
             {
-                string[] ids = GameIds();
-                if (autoImport && DiscImporter.NeedsImport(root, ids))
+                if (autoImport && DiscImporter.NeedsImport(root, GameIds()))
                 {
                     DiscImporter.EnsureDiscsFolder(root);
                     if (DiscImporter.Candidates(root).Count > 0) OpenImport();
@@ -519,8 +518,8 @@ namespace DieHardCollection
                     int w = (int)(h * cover.Width / (float)cover.Height);
                     // The wash is 200 px taller than the content, starts 100 px above it, and runs
                     // 120 px past the right edge so the art bleeds off the window.
-                    Rectangle src = new Rectangle(content.Right - w + 120, -100, w, h);
-                    g.DrawImage(cover, src, 0, 0, cover.Width, cover.Height, GraphicsUnit.Pixel, ia);
+                    Rectangle dest = new Rectangle(content.Right - w + 120, -100, w, h);
+                    g.DrawImage(cover, dest, 0, 0, cover.Width, cover.Height, GraphicsUnit.Pixel, ia);
                 }
                 using (LinearGradientBrush lg = new LinearGradientBrush(content, Theme.Bg, Theme.Alpha(Theme.Bg, 0), 0f))
                     g.FillRectangle(lg, content);

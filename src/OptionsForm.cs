@@ -614,7 +614,7 @@ namespace DieHardCollection {
                 string source; if (!changed.TryGetValue(setting.Doc, out source)) source = setting.Doc.Original;
                 // An empty value means "use the runtime default". It is passed to Put as null
                 // rather than encoded, so it is never written as an empty quoted string.
-                string encoded = (value == "" ? (string)null : Encode(setting, value));
+                string encoded = value == "" ? null : Encode(setting, value);
                 changed[setting.Doc] = OptionsDocument.Put(source, setting.Section, setting.Key, encoded);
             }
             // The advanced editor replaces game.toml wholesale with the editor text. It is a
