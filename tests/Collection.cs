@@ -54,7 +54,7 @@ namespace DieHardCollection.Tests
     }
 
     /// <summary>Reads a form's private fields, as the tests drive the windows the way a user does.</summary>
-    static class Form_
+    static class FormDriver
     {
         public static T Field<T>(object form, string name)
         {

@@ -128,19 +128,19 @@ namespace DieHardCollection.Tests
                 timer.Tick += delegate
                 {
                     var window = Application.OpenForms.OfType<DiscImportForm>().FirstOrDefault();
-                    ListBox log = window == null ? null : Form_.Field<ListBox>(window, "log");
-                    if (log == null || !Form_.Field<Label>(window, "status").Text.StartsWith("Finished")) return;
+                    ListBox log = window == null ? null : FormDriver.Field<ListBox>(window, "log");
+                    if (log == null || !FormDriver.Field<Label>(window, "status").Text.StartsWith("Finished")) return;
                     shown = log.Items.Cast<string>().ToList();
-                    Form_.Field<FlatButton>(window, "close").PerformClick();
+                    FormDriver.Field<FlatButton>(window, "close").PerformClick();
                 };
                 timer.Start();
                 using (var form = new CollectionForm(c.Root, true))
                 {
                     form.Show();
-                    Assert.True(Form_.Until(() => shown != null));
+                    Assert.True(FormDriver.Until(() => shown != null));
                     timer.Stop();
                     Assert.Contains("Die Hard.cue: registered for Die Hard Trilogy (USA) (SLUS-00119). Matches the reference dump; CD audio tracks are missing.", shown);
-                    Assert.True(Form_.Field<bool[]>(form, "available")[0]);
+                    Assert.True(FormDriver.Field<bool[]>(form, "available")[0]);
                 }
             }
         }

@@ -9,8 +9,8 @@ namespace DieHardCollection.Tests
 {
     public class MainWindowTests
     {
-        static string Status(CollectionForm form) { return Form_.Field<string>(form, "status"); }
-        static FlatButton Button(CollectionForm form, string name) { return Form_.Field<FlatButton>(form, name); }
+        static string Status(CollectionForm form) { return FormDriver.Field<string>(form, "status"); }
+        static FlatButton Button(CollectionForm form, string name) { return FormDriver.Field<FlatButton>(form, name); }
 
         static void Disc(TempCollection c, string id)
         {
@@ -39,10 +39,10 @@ namespace DieHardCollection.Tests
                     // The arrow keys wrap, and 1-6 pick an edition.
                     form.SelectForScreenshot(0);
                     Press(form, Keys.Up);
-                    Assert.Equal(5, Form_.Field<int>(form, "selected"));
+                    Assert.Equal(5, FormDriver.Field<int>(form, "selected"));
                     form.SelectForScreenshot(2);
                     Press(form, Keys.Down);
-                    Assert.Equal(3, Form_.Field<int>(form, "selected"));
+                    Assert.Equal(3, FormDriver.Field<int>(form, "selected"));
                 }
             }
         }
@@ -78,7 +78,7 @@ namespace DieHardCollection.Tests
                     Button(form, "refresh").PerformClick();
                     // A registration without the reference note is an alternate rip.
                     Assert.Equal("READY  ·  boot code verified; alternate rip", Status(form));
-                    Assert.Equal(Theme.Warn, Form_.Field<Color>(form, "statusColor"));
+                    Assert.Equal(Theme.Warn, FormDriver.Field<Color>(form, "statusColor"));
                 }
             }
         }
@@ -94,7 +94,7 @@ namespace DieHardCollection.Tests
                 {
                     form.Show();
                     Play(form);
-                    Assert.True(Form_.Until(() => Status(form).StartsWith("RUNTIME CLOSED")), Status(form));
+                    Assert.True(FormDriver.Until(() => Status(form).StartsWith("RUNTIME CLOSED")), Status(form));
                     string log = File.ReadAllText(Directory.GetFiles(Path.Combine(c.Game("dht"), "logs"))[0]);
                     Assert.Contains("Arguments: --game \"" + Path.Combine(c.Game("dht"), "game.toml") + "\" --disc \"" + Path.Combine(c.Root, "discs", "dht.iso") + "\"", log);
                     Assert.Contains("[stdout] psx-runtime stand-in: --game", log);
@@ -117,7 +117,7 @@ namespace DieHardCollection.Tests
                 {
                     form.Show();
                     Play(form);
-                    Assert.True(Form_.Until(() => Status(form).StartsWith("RUNTIME CLOSED")), Status(form));
+                    Assert.True(FormDriver.Until(() => Status(form).StartsWith("RUNTIME CLOSED")), Status(form));
                     string log = File.ReadAllText(Directory.GetFiles(Path.Combine(c.Game("dht"), "logs"))[0]);
                     Assert.Contains("Arguments: --disc " + Path.Combine(c.Root, "discs", "dht.iso") + " --boot-dir " + c.Game("dht") + "\n", log);
                 }

@@ -180,7 +180,7 @@ namespace DieHardCollection.Tests
                 foreach (string handler in new[] { "OnMouseDown", "OnMouseClick" })
                     typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(chip, new object[] { left });
                 Assert.Equal("Mouse1", chip.Value);
-                Assert.False(Form_.Field<bool>(chip, "capturing"));
+                Assert.False(FormDriver.Field<bool>(chip, "capturing"));
             }
         }
 
